@@ -1,0 +1,10 @@
+namespace RenvoRio.Web
+{
+    public class VenNoitaFiscalResultApi : ResultApi
+    {
+        public string Serie { get; set; }
+        public int Numero { get; set; }
+        public int AcaoMSequencia { get; set; }
+        public int CodTransacao { get; set; }
+    }
+}
