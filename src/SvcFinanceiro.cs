@@ -1,4 +1,3 @@
-using RenvoRio.Web.Dominio.Interfaces.InterfaceAplicacao;
 using Newtonsoft.Json;
 using Oracle.ManagedDataAccess.Client;
 using System;
