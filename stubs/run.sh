@@ -1,8 +1,8 @@
 #!/usr/bin/env bash
 # Runs CMD... on the stand-ins of this folder: installs PostgreSQL (Debian's package) when it is
-# missing and starts it, recreates the stand-in ERP database from erp.sql, exports the settings that
-# point the service at them and OracleStandIn=true, runs CMD, stops what it started and returns
-# CMD's exit code.
+# missing and starts it, recreates the stand-in ERP database from erp.sql, starts the integration
+# service stand-in (Integrador/) on 127.0.0.1:5081, exports the settings that point the service at
+# them and OracleStandIn=true, runs CMD, stops what it started and returns CMD's exit code.
 set -euo pipefail
 here=$(cd "$(dirname "$0")" && pwd)
 
@@ -36,10 +36,23 @@ export OracleStandIn=true
 export ConnectionStrings__Oracle="Host=127.0.0.1;Port=$pg_port;Database=$db;Username=renvorio;Password=renvorio"
 export UsaOwner="${UsaOwner:-true}"
 
+integrador_pid=
 stop() {
+  if [ -n "$integrador_pid" ]; then kill "$integrador_pid" 2>/dev/null || true; wait "$integrador_pid" 2>/dev/null || true; fi
   if [ -n "$started_pg" ]; then pg_ctlcluster "$pg_version" "$pg_cluster" stop; fi
 }
 trap stop EXIT
+
+dotnet build -v q -nologo "$here/Integrador" >/dev/null
+ConnectionString="$ConnectionStrings__Oracle" dotnet "$here/Integrador/bin/Debug/net10.0/Integrador.dll" \
+  --urls http://127.0.0.1:5081 >/dev/null &
+integrador_pid=$!
+for _ in $(seq 120); do
+  (echo >/dev/tcp/127.0.0.1/5081) 2>/dev/null && break
+  kill -0 "$integrador_pid" 2>/dev/null || { echo "run.sh: the integration stand-in did not start" >&2; exit 1; }
+  sleep 0.5
+done
+export UrlIntegrador=http://127.0.0.1:5081/
 
 rc=0
 "$@" || rc=$?
