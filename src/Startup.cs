@@ -3,6 +3,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
+using Newtonsoft.Json.Serialization;
 
 namespace RenvoRio.Web
 {
@@ -19,7 +20,10 @@ namespace RenvoRio.Web
 		public void ConfigureServices(IServiceCollection services)
 		{
 			// Endpoint routing is turned off so the UseMvc call below can use classic MVC routing.
-			services.AddMvc(o => o.EnableEndpointRouting = false);
+			// Newtonsoft.Json reads the [JsonProperty] names of VenNotaFiscal, and the default contract
+			// resolver keeps the property names of the replies as written.
+			services.AddMvc(o => o.EnableEndpointRouting = false)
+				.AddNewtonsoftJson(o => o.SerializerSettings.ContractResolver = new DefaultContractResolver());
 
 			services.Configure<IISOptions>(c =>
 			{

@@ -235,10 +235,10 @@ namespace RenvoRio.Web
 							return null;
 						}
 
-						// Only the number and action sequence are read; the series column is
-						// selected but not used.
 						while (oraReader.Read())
 						{
+							notNotaFiscal.Serie = oraReader["SER_ST_CODIGO"].ToString();
+
 							notNotaFiscal.Numero = Convert.ToInt32(oraReader["NOT_IN_NUMERO"].ToString());
 
 							notNotaFiscal.AcaoMSequencia = Convert.ToInt32(oraReader["ACAOM_IN_SEQUENCIA"].ToString());

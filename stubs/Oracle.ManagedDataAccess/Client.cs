@@ -196,6 +196,12 @@ namespace Oracle.ManagedDataAccess.Client
             {
                 var row = new object[reader.FieldCount];
                 reader.GetValues(row);
+                // A DATE column reads as DateTime in Oracle; Npgsql gives a date as DateOnly.
+                for (int i = 0; i < row.Length; i++)
+                {
+                    row[i] = row[i] is DateOnly date ? date.ToDateTime(TimeOnly.MinValue) : row[i];
+                }
+
                 _rows.Add(row);
             }
         }

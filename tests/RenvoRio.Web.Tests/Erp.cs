@@ -12,9 +12,9 @@ namespace RenvoRio.Web.Tests
         public static bool UsaOwner => bool.Parse(Environment.GetEnvironmentVariable("UsaOwner") ?? "true");
 
         /// <summary>
-        /// The column's value in each row of the query, whose values bind as :p0, :p1, ...
+        /// The columns' values in each row of the query, whose values bind as :p0, :p1, ...
         /// </summary>
-        public static List<object> Read(string sql, string column, params object[] values)
+        public static List<object[]> Read(string sql, string[] columns, params object[] values)
         {
             var connection = new OracleConnection(ConnString);
             connection.Open();
@@ -24,11 +24,11 @@ namespace RenvoRio.Web.Tests
                 cmd.Parameters.Add("p" + i, values[i] is int ? OracleDbType.Int32 : OracleDbType.Varchar2).Value = values[i];
             }
 
-            var result = new List<object>();
+            var result = new List<object[]>();
             using var reader = cmd.ExecuteReader();
             while (reader.Read())
             {
-                result.Add(reader[column]);
+                result.Add(columns.Select(c => reader[c]).ToArray());
             }
 
             return result;

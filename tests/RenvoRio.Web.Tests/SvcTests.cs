@@ -74,10 +74,9 @@ namespace RenvoRio.Web.Tests
 
             Assert.Equal(new[] { "setAnxMessage - [quebrado.pdf]", "setAnxStackTrace - [quebrado.pdf]" }, result.Keys);
             Assert.Contains("FromBase64String", result["setAnxStackTrace - [quebrado.pdf]"]);
-            var sql = "SELECT ANX_ST_NOME, ANX_ST_FORM, ANX_BL_ARQUIVO FROM GLO_ANEXO WHERE ANX_ST_CHAVEPK = :p0";
-            Assert.Equal(new object[] { "nota.pdf" }, Erp.Read(sql, "ANX_ST_NOME", "424242"));
-            Assert.Equal(new object[] { "Contas a Pagar" }, Erp.Read(sql, "ANX_ST_FORM", "424242"));
-            Assert.Equal("%PDF-", System.Text.Encoding.ASCII.GetString((byte[])Erp.Read(sql, "ANX_BL_ARQUIVO", "424242")[0]));
+            var anexo = Erp.Read("SELECT ANX_ST_NOME, ANX_ST_FORM, ANX_BL_ARQUIVO FROM GLO_ANEXO WHERE ANX_ST_CHAVEPK = :p0",
+                new[] { "ANX_ST_NOME", "ANX_ST_FORM", "ANX_BL_ARQUIVO" }, "424242").Single();
+            Assert.Equal(("nota.pdf", "Contas a Pagar", "%PDF-"), (anexo[0], anexo[1], System.Text.Encoding.ASCII.GetString((byte[])anexo[2])));
         }
     }
 }
