@@ -21,7 +21,7 @@ namespace RenvoRio.Web
         {
             try
             {
-                var svcContabil = new SvcContabil(Usuario, ConnString, UsaOwner);
+                using var svcContabil = new SvcContabil(Usuario, ConnString, UsaOwner);
                 int sequencial = 0;
                 foreach (string linha in lancto.Linhas)
                 {

@@ -22,7 +22,7 @@ namespace RenvoRio.Web
         {
             try
             {
-                var svcFinanceiro = new SvcFinanceiro(Usuario, ConnString, UsaOwner);
+                using var svcFinanceiro = new SvcFinanceiro(Usuario, ConnString, UsaOwner);
                 int sequencial = svcFinanceiro.GetCsvFat(0, fatura.ToString(), fatura.Origem);
                 if (fatura.RetencoesCPA != null)
                 {

@@ -2,14 +2,14 @@ using Oracle.ManagedDataAccess.Client;
 
 namespace RenvoRio.Web
 {
-    public class SvcContabil
+    public class SvcContabil : IDisposable
     {
         private readonly bool _usaOwner;
         private readonly OracleConnection _connection;
 
         /// <summary>
         /// Opens the connection immediately, and every method reuses it. The instance holds that
-        /// one open connection for its whole life and is not meant to be shared across concurrent
+        /// one open connection until Dispose and is not meant to be shared across concurrent
         /// calls.
         /// </summary>
         public SvcContabil(int usuario, string connString, bool usaOwner)
@@ -26,6 +26,11 @@ namespace RenvoRio.Web
         public int Usuario { get; set; }
 
         public string Computador { get; set; }
+
+        public void Dispose()
+        {
+            _connection.Dispose();
+        }
 
         public string GetCsvLct(string tipo, string linha)
         {

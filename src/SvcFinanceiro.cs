@@ -8,10 +8,10 @@ namespace RenvoRio.Web
 {
     /// <summary>
     /// Data access for the invoice import tables. Every call runs on one connection that the
-    /// constructor opens and nothing here closes, so one instance serves one user and machine at a
+    /// constructor opens and Dispose closes, so one instance serves one user and machine at a
     /// time.
     /// </summary>
-    public class SvcFinanceiro
+    public class SvcFinanceiro : IDisposable
     {
         private readonly bool _usaOwner;
         private readonly OracleConnection _connection;
@@ -32,6 +32,11 @@ namespace RenvoRio.Web
 
         public int Usuario { get; set; }
         public string Computador { get; set; }
+
+        public void Dispose()
+        {
+            _connection.Dispose();
+        }
 
         public int GetCsvFat(int sequencial, string linha, string origem)
         {

@@ -3,7 +3,7 @@ using System;
 
 namespace RenvoRio.Web
 {
-    public class SvcGlobal
+    public class SvcGlobal : IDisposable
     {
         private readonly bool _usaOwner;
         private readonly OracleConnection _connection;
@@ -13,6 +13,11 @@ namespace RenvoRio.Web
             _usaOwner = usaOwner;
             _connection = new OracleConnection(connString);
             _connection.Open();
+        }
+
+        public void Dispose()
+        {
+            _connection.Dispose();
         }
 
         /// <summary>

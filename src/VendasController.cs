@@ -22,7 +22,7 @@ namespace RenvoRio.Web
         {
             try
             {
-                var svcVendas = new SvcVendas(ConnString, UsaOwner);
+                using var svcVendas = new SvcVendas(ConnString, UsaOwner);
                 svcVendas.NormalizaNotaFiscal(notaFiscal);
                 notaFiscal.NotDtSaida = notaFiscal.NotDtEmissao;
                 var xml = new StringWriter();
@@ -64,7 +64,8 @@ namespace RenvoRio.Web
         {
             try
             {
-                var result = consulta(new SvcVendas(ConnString, UsaOwner));
+                using var svcVendas = new SvcVendas(ConnString, UsaOwner);
+                var result = consulta(svcVendas);
                 return result == null ? NotFound() : Ok(result);
             }
             catch (Exception ex)

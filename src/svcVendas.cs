@@ -7,9 +7,9 @@ namespace RenvoRio.Web
 {
 	/// <summary>
 	/// Fills in invoice data and reads invoices, receivables and payments over one Oracle
-	/// connection opened in the constructor and kept for the object's lifetime.
+	/// connection opened in the constructor and kept until Dispose.
 	/// </summary>
-	public class SvcVendas
+	public class SvcVendas : IDisposable
 	{
 		private readonly bool _usaOwner;
 
@@ -28,6 +28,10 @@ namespace RenvoRio.Web
 			_connection.Open();
 		}
 
+		public void Dispose()
+		{
+			_connection.Dispose();
+		}
 
 		public void NormalizaNotaFiscal(VenNotaFiscal notaFiscal)
 		{
@@ -97,7 +101,7 @@ namespace RenvoRio.Web
 
 			// Verifica e recupera Municipio
 
-			SvcGlobal svcGlobal = new SvcGlobal(_connString, _usaOwner);
+			using SvcGlobal svcGlobal = new SvcGlobal(_connString, _usaOwner);
 
 			// A return of 0 is how the lookup signals that the state/city pair was not found.
 			int munInCodigo = svcGlobal.GetMunCodigo(notaFiscal.UfLocStSigla, notaFiscal.MunLocStNome);

@@ -18,7 +18,7 @@ namespace Oracle.ManagedDataAccess.Client
         Varchar2
     }
 
-    public class OracleConnection
+    public class OracleConnection : IDisposable
     {
         public OracleConnection(string connectionString)
         {
@@ -35,6 +35,11 @@ namespace Oracle.ManagedDataAccess.Client
         public OracleCommand CreateCommand()
         {
             return new OracleCommand(null, this);
+        }
+
+        public void Dispose()
+        {
+            Inner.Dispose();
         }
     }
 

@@ -1,7 +1,9 @@
 using System.Net;
 using System.Text;
 using System.Text.Json;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.Configuration;
 using RenvoRio.Web;
 using Xunit;
 
@@ -22,7 +24,11 @@ namespace RenvoRio.Web.Tests
 
         public JobsTests(WebApplicationFactory<Startup> factory)
         {
-            _client = factory.CreateClient();
+            // A pool of two connections, which the jobs exhaust if a service keeps its own open.
+            _client = factory.WithWebHostBuilder(b => b.ConfigureAppConfiguration(c => c.AddInMemoryCollection(new Dictionary<string, string>
+            {
+                ["ConnectionStrings:Oracle"] = Erp.ConnString + ";Maximum Pool Size=2;Timeout=3"
+            }))).CreateClient();
         }
 
         private async Task<(HttpStatusCode status, JsonElement json)> Send(string url, object body = null)
