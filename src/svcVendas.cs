@@ -49,10 +49,9 @@ namespace RenvoRio.Web
 
 				string owner2 = _usaOwner ? "MGCON." : string.Empty;
 				
-				// Both reduced codes are bound in one query joining project and cost center, so if
-				// either is null no row matches and the "not found" error is raised even when only
-				// one code was supplied.
-				string cmdPST = "SELECT PRO.PRO_IDE_ST_CODIGO,CUS.CUS_IDE_ST_CODIGO FROM " + owner1 + "GLO_PROJETOS PRO, " + owner2 + "CON_CENTRO_CUSTO CUS WHERE PRO.PRO_TAB_IN_CODIGO = 57 AND PRO.PRO_PAD_IN_CODIGO = 1 AND PRO.PRO_IN_REDUZIDO = :pPRO_IN_REDUZIDO AND CUS.CUS_TAB_IN_CODIGO = 2 AND CUS.CUS_PAD_IN_CODIGO = 1 AND CUS.CUS_IN_REDUZIDO = :pCUS_IN_REDUZIDO";
+				// Both reduced codes are bound in one query, each outer-joined to DUAL, so a code that
+				// is null or unknown leaves its column null and the checks below name it.
+				string cmdPST = "SELECT PRO.PRO_IDE_ST_CODIGO,CUS.CUS_IDE_ST_CODIGO FROM DUAL LEFT JOIN " + owner1 + "GLO_PROJETOS PRO ON PRO.PRO_TAB_IN_CODIGO = 57 AND PRO.PRO_PAD_IN_CODIGO = 1 AND PRO.PRO_IN_REDUZIDO = :pPRO_IN_REDUZIDO LEFT JOIN " + owner2 + "CON_CENTRO_CUSTO CUS ON CUS.CUS_TAB_IN_CODIGO = 2 AND CUS.CUS_PAD_IN_CODIGO = 1 AND CUS.CUS_IN_REDUZIDO = :pCUS_IN_REDUZIDO";
 
 				using (OracleCommand oraCmd = new OracleCommand(cmdPST, _connection))
 				{
@@ -69,12 +68,13 @@ namespace RenvoRio.Web
 								throw new Exception("Projeto e Centro de Custo não encontrados.");
 							}
 
-							// If several rows match, the last one read wins.
+							// If several rows match, the last one read wins. A code not found stays
+							// null, so its element is left out of the XML.
 							while (oraReader.Read())
 							{
-								notaFiscal.ProjIdeStCodigo = oraReader["PRO_IDE_ST_CODIGO"].ToString();
+								notaFiscal.ProjIdeStCodigo = oraReader["PRO_IDE_ST_CODIGO"] as string;
 
-								notaFiscal.CcfIdeStCodigo = oraReader["CUS_IDE_ST_CODIGO"].ToString();
+								notaFiscal.CcfIdeStCodigo = oraReader["CUS_IDE_ST_CODIGO"] as string;
 							}
 						}
 					}
@@ -142,14 +142,13 @@ namespace RenvoRio.Web
 
 				notaFiscalItem.ItnReQuantidade = notaFiscalItem.Quantidade.ToString();
 
-				// "{0:N}" uses the current culture's group and decimal separators with two
-				// decimals, e.g. 1234.5 gives "1,234.50" under en-US; stored values depend on the
-				// server culture.
-				notaFiscalItem.ItnReValorUnitario = string.Format("{0:N}", notaFiscalItem.ValorUnitario);
+				// Written as the quantity is: the current culture's decimal separator, no group
+				// separators and every decimal kept, e.g. 1234.567 gives "1234.567".
+				notaFiscalItem.ItnReValorUnitario = notaFiscalItem.ValorUnitario.ToString();
 
-				// Merchandise value is quantity times unit price, e.g. 3 × 12.5 = "37.50"; the
+				// Merchandise value is quantity times unit price, e.g. 3 × 12.5 = "37.5"; the
 				// total is set equal to it, with no discounts or taxes added.
-				notaFiscalItem.ItnReValorMercadoria = string.Format("{0:N}", notaFiscalItem.Quantidade * notaFiscalItem.ValorUnitario);
+				notaFiscalItem.ItnReValorMercadoria = (notaFiscalItem.Quantidade * notaFiscalItem.ValorUnitario).ToString();
 
 				notaFiscalItem.ItnReValorTotal = notaFiscalItem.ItnReValorMercadoria;
 
@@ -176,13 +175,12 @@ namespace RenvoRio.Web
 
 								notaFiscalItem.UniStUnidade = oraReader["UNI_ST_UNIDADE"].ToString();
 
-								// A null NCM or service code reads as an empty string, which
-								// Convert rejects with a FormatException.
-								notaFiscalItem.NcmInCodigo = Convert.ToInt64(oraReader["NCM_IN_CODIGO"].ToString());
+								// A null NCM is left unset and a null service code goes out as 0.
+								notaFiscalItem.NcmInCodigo = oraReader["NCM_IN_CODIGO"] is DBNull ? null : Convert.ToInt64(oraReader["NCM_IN_CODIGO"].ToString());
 
 								notaFiscalItem.TpcStClasse = oraReader["TPC_ST_CLASSE"].ToString();
 
-								notaFiscalItem.CosInCodigo = Convert.ToInt32(oraReader["COS_IN_CODIGO"].ToString());
+								notaFiscalItem.CosInCodigo = oraReader["COS_IN_CODIGO"] is DBNull ? 0 : Convert.ToInt32(oraReader["COS_IN_CODIGO"].ToString());
 							}
 						}
 					}

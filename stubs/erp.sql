@@ -247,10 +247,12 @@ INSERT INTO mgcon.con_centro_custo VALUES (2, 1, 20, '1.1.001');
 INSERT INTO mgest.est_produtos VALUES
     (100, 1, 1001, 'Consultoria', 'HR', 0, 1701),
     (100, 1, 1002, 'Licença de software', 'UN', 85232000, 107),
-    (100, 1, 1003, 'Produto sem classe', 'UN', 0, 0);
+    (100, 1, 1003, 'Produto sem classe', 'UN', 0, 0),
+    (100, 1, 1004, 'Suporte', 'HR', NULL, NULL);
 INSERT INTO mgest.est_produtoclasse VALUES
     (100, 1, 1001, 308, 1, 1, 'S'),
-    (100, 1, 1002, 308, 1, 1, 'P');
+    (100, 1, 1002, 308, 1, 1, 'P'),
+    (100, 1, 1004, 308, 1, 1, 'S');
 
 -- A sales invoice already in the ERP (PKMega 53;1;1;G;54;1;500), its instalments and a payment.
 INSERT INTO mgven.ven_notafiscal VALUES (53, 1, 1, 'G', 54, 1, 500, '1', 77, 900);

@@ -22,16 +22,26 @@ namespace RenvoRio.Web.Tests
         public void NormalizaNotaFiscalFillsCodesMunicipalityAndItems()
         {
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-            var notaFiscal = NotaFiscal("niterói", 1001, 1002);
+            var notaFiscal = NotaFiscal("niterói", 1001, 1002, 1004);
+            notaFiscal.Itens[1].ValorUnitario = 1234.567m;
+            var soProjeto = NotaFiscal("Rio", 1001);
+            soProjeto.CcfInReduzido = null;
+            var soCentroCusto = NotaFiscal("Rio", 1001);
+            soCentroCusto.ProjInReduzido = null;
 
-            new SvcVendas(Erp.ConnString, Erp.UsaOwner).NormalizaNotaFiscal(notaFiscal);
+            var svcVendas = new SvcVendas(Erp.ConnString, Erp.UsaOwner);
+            svcVendas.NormalizaNotaFiscal(notaFiscal);
+            svcVendas.NormalizaNotaFiscal(soProjeto);
+            svcVendas.NormalizaNotaFiscal(soCentroCusto);
 
             Assert.Equal((1, "C", "COD", "01.001", "1.1.001"),
                 (notaFiscal.SeqInCodigo, notaFiscal.AgnTauStCodigo, notaFiscal.AgnStTipoCodigo, notaFiscal.ProjIdeStCodigo, notaFiscal.CcfIdeStCodigo));
             var item = notaFiscal.Itens[1];
             Assert.Equal((2, 3303302, "01.001", "1.1.001", 20), (item.ItnInSequencia, item.MunLocInCodigo, item.ProjIdeStCodigo, item.CusIdeStCodigo, item.CusInReduzido));
-            Assert.Equal(("3", "12.50", "37.50", "37.50", "S"), (item.ItnReQuantidade, item.ItnReValorUnitario, item.ItnReValorMercadoria, item.ItnReValorTotal, item.ItnBoTotaliza));
+            Assert.Equal(("3", "1234.567", "3703.701", "3703.701", "S"), (item.ItnReQuantidade, item.ItnReValorUnitario, item.ItnReValorMercadoria, item.ItnReValorTotal, item.ItnBoTotaliza));
             Assert.Equal(("Licença de software", "UN", 85232000L, "P", 107), (item.ItnStDescricao, item.UniStUnidade, item.NcmInCodigo, item.TpcStClasse, item.CosInCodigo));
+            Assert.Equal(("Suporte", null, 0), (notaFiscal.Itens[2].ItnStDescricao, notaFiscal.Itens[2].NcmInCodigo, notaFiscal.Itens[2].CosInCodigo));
+            Assert.Equal(("01.001", null, null, "1.1.001"), (soProjeto.ProjIdeStCodigo, soProjeto.CcfIdeStCodigo, soCentroCusto.ProjIdeStCodigo, soCentroCusto.CcfIdeStCodigo));
         }
 
         [Fact]
@@ -41,7 +51,7 @@ namespace RenvoRio.Web.Tests
             var semProjeto = NotaFiscal("Rio", 1001);
             semProjeto.ProjInReduzido = 99;
 
-            Assert.Equal("Projeto e Centro de Custo não encontrados.", Assert.Throws<Exception>(() => svcVendas.NormalizaNotaFiscal(semProjeto)).Message);
+            Assert.Equal("Projeto não encontrado.", Assert.Throws<Exception>(() => svcVendas.NormalizaNotaFiscal(semProjeto)).Message);
             Assert.Equal("Município [RJ/Campinas] não encontrado.", Assert.Throws<Exception>(() => svcVendas.NormalizaNotaFiscal(NotaFiscal("Campinas", 1001))).Message);
             Assert.Equal("Tipo de Classe do Produto [1003] Aplicação [1].", Assert.Throws<Exception>(() => svcVendas.NormalizaNotaFiscal(NotaFiscal("Rio", 1001, 1003))).Message);
         }
