@@ -267,11 +267,10 @@ namespace RenvoRio.Web
                         }
                         catch (Exception ex)
                         {
-                            // Dictionary.Add throws on a duplicate key, so two failing attachments
-                            // with the same Nome would throw from inside the catch and end the
-                            // whole call.
-                            messages.Add($"setAnxMessage - [{anexo.Nome}]", ex.Message);
-                            messages.Add($"setAnxStackTrace - [{anexo.Nome}]", ex.StackTrace);
+                            // Set by key, so of two failing attachments with the same Nome the
+                            // last one's error is kept and the loop goes on.
+                            messages[$"setAnxMessage - [{anexo.Nome}]"] = ex.Message;
+                            messages[$"setAnxStackTrace - [{anexo.Nome}]"] = ex.StackTrace;
                             continue;
                         }
                     }

@@ -219,8 +219,8 @@ namespace RenvoRio.Web
         /// <summary>
         /// Inserts one attachment row per non-empty file, keyed by the action sequence as text. A
         /// failure on one file is recorded and the loop moves on to the rest. The result maps
-        /// "setAnxMessage - [name]" and "setAnxStackTrace - [name]" to the error, so two failing
-        /// files with the same name make Add throw.
+        /// "setAnxMessage - [name]" and "setAnxStackTrace - [name]" to the error, so of two failing
+        /// files with the same name the last one's error is kept.
         /// </summary>
         public IDictionary<string, string> SetAnexo(FatFaturaView fatura, int acaoMSequencia)
         {
@@ -278,8 +278,8 @@ namespace RenvoRio.Web
                     }
                     catch (Exception ex)
                     {
-                        dict.Add("setAnxMessage - [" + anexo.Nome + "]", ex.Message);
-                        dict.Add("setAnxStackTrace - [" + anexo.Nome + "]", ex.StackTrace);
+                        dict["setAnxMessage - [" + anexo.Nome + "]"] = ex.Message;
+                        dict["setAnxStackTrace - [" + anexo.Nome + "]"] = ex.StackTrace;
                     }
                 }
             }
