@@ -11,14 +11,12 @@ namespace RenvoRio.Web
     {
         public static void Main(string[] args)
         {
-            // Run blocks until the host shuts down, so the logger set below is configured only
-            // after the service stops; nothing logged while it runs uses this configuration.
-            CreateHostBuilder(args).Build().Run();
-
             Log.Logger = new LoggerConfiguration()
                     .MinimumLevel.Information()
                     .CreateLogger();
 
+            // Run blocks until the host shuts down, so the logger is configured before it.
+            CreateHostBuilder(args).Build().Run();
         }
 
         public static IHostBuilder CreateHostBuilder(string[] args) =>
