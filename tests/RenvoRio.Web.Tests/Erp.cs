@@ -16,7 +16,7 @@ namespace RenvoRio.Web.Tests
         /// </summary>
         public static List<object[]> Read(string sql, string[] columns, params object[] values)
         {
-            var connection = new OracleConnection(ConnString);
+            using var connection = new OracleConnection(ConnString);
             connection.Open();
             using var cmd = new OracleCommand(sql, connection);
             for (int i = 0; i < values.Length; i++)

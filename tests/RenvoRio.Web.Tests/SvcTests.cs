@@ -29,7 +29,7 @@ namespace RenvoRio.Web.Tests
             var soCentroCusto = NotaFiscal("Rio", 1001);
             soCentroCusto.ProjInReduzido = null;
 
-            var svcVendas = new SvcVendas(Erp.ConnString, Erp.UsaOwner);
+            using var svcVendas = new SvcVendas(Erp.ConnString, Erp.UsaOwner);
             svcVendas.NormalizaNotaFiscal(notaFiscal);
             svcVendas.NormalizaNotaFiscal(soProjeto);
             svcVendas.NormalizaNotaFiscal(soCentroCusto);
@@ -47,7 +47,7 @@ namespace RenvoRio.Web.Tests
         [Fact]
         public void NormalizaNotaFiscalRefusesUnknownProjectMunicipalityAndUnclassedProduct()
         {
-            var svcVendas = new SvcVendas(Erp.ConnString, Erp.UsaOwner);
+            using var svcVendas = new SvcVendas(Erp.ConnString, Erp.UsaOwner);
             var semProjeto = NotaFiscal("Rio", 1001);
             semProjeto.ProjInReduzido = 99;
 
@@ -59,7 +59,7 @@ namespace RenvoRio.Web.Tests
         [Fact]
         public void LookUpsAnswerEmptyForNoKeyAndNullForAnUnknownOne()
         {
-            var svcVendas = new SvcVendas(Erp.ConnString, Erp.UsaOwner);
+            using var svcVendas = new SvcVendas(Erp.ConnString, Erp.UsaOwner);
 
             Assert.Equal(0, svcVendas.GetNotaFiscal("").Numero);
             Assert.Null(svcVendas.GetNotaFiscal("53;1;1;G;54;1;9999"));
@@ -80,7 +80,8 @@ namespace RenvoRio.Web.Tests
                 }
             };
 
-            var result = new SvcFinanceiro(1, Erp.ConnString, Erp.UsaOwner).SetAnexo(fatura, 424242);
+            using var svcFinanceiro = new SvcFinanceiro(1, Erp.ConnString, Erp.UsaOwner);
+            var result = svcFinanceiro.SetAnexo(fatura, 424242);
 
             Assert.Equal(new[] { "setAnxMessage - [quebrado.pdf]", "setAnxStackTrace - [quebrado.pdf]" }, result.Keys);
             Assert.Contains("FromBase64String", result["setAnxStackTrace - [quebrado.pdf]"]);
