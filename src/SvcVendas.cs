@@ -195,9 +195,9 @@ namespace RenvoRio.Web
 		/// <summary>
 		/// Returns an empty result for a null or empty key and null when no invoice matches.
 		/// </summary>
-		public VenNoitaFiscalResultApi GetNotaFiscal(string pkMega)
+		public VenNotaFiscalResultApi GetNotaFiscal(string pkMega)
 		{
-			VenNoitaFiscalResultApi notNotaFiscal = new VenNoitaFiscalResultApi();
+			VenNotaFiscalResultApi notNotaFiscal = new VenNotaFiscalResultApi();
 
 			if (string.IsNullOrEmpty(pkMega))
 			{

@@ -1,6 +1,6 @@
 namespace RenvoRio.Web
 {
-    public class VenNoitaFiscalResultApi : ResultApi
+    public class VenNotaFiscalResultApi : ResultApi
     {
         public string Serie { get; set; }
         public int Numero { get; set; }
