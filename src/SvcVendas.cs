@@ -1,7 +1,6 @@
 using Oracle.ManagedDataAccess.Client;
 using System;
 using System.Collections.Generic;
-using System.Runtime.CompilerServices;
 
 namespace RenvoRio.Web
 {
@@ -45,15 +44,15 @@ namespace RenvoRio.Web
 			{
 				// When _usaOwner is set, table names get a schema prefix; otherwise the
 				// connection's default schema must resolve them.
-				string owner1 = _usaOwner ? "MGGLO." : string.Empty;
+				string ownerGlo = _usaOwner ? "MGGLO." : string.Empty;
 
-				string owner2 = _usaOwner ? "MGCON." : string.Empty;
+				string ownerCon = _usaOwner ? "MGCON." : string.Empty;
 				
 				// Both reduced codes are bound in one query, each outer-joined to DUAL, so a code that
 				// is null or unknown leaves its column null and the checks below name it.
-				string cmdPST = "SELECT PRO.PRO_IDE_ST_CODIGO,CUS.CUS_IDE_ST_CODIGO FROM DUAL LEFT JOIN " + owner1 + "GLO_PROJETOS PRO ON PRO.PRO_TAB_IN_CODIGO = 57 AND PRO.PRO_PAD_IN_CODIGO = 1 AND PRO.PRO_IN_REDUZIDO = :pPRO_IN_REDUZIDO LEFT JOIN " + owner2 + "CON_CENTRO_CUSTO CUS ON CUS.CUS_TAB_IN_CODIGO = 2 AND CUS.CUS_PAD_IN_CODIGO = 1 AND CUS.CUS_IN_REDUZIDO = :pCUS_IN_REDUZIDO";
+				string cmdProjetoCentroCusto = "SELECT PRO.PRO_IDE_ST_CODIGO,CUS.CUS_IDE_ST_CODIGO FROM DUAL LEFT JOIN " + ownerGlo + "GLO_PROJETOS PRO ON PRO.PRO_TAB_IN_CODIGO = 57 AND PRO.PRO_PAD_IN_CODIGO = 1 AND PRO.PRO_IN_REDUZIDO = :pPRO_IN_REDUZIDO LEFT JOIN " + ownerCon + "CON_CENTRO_CUSTO CUS ON CUS.CUS_TAB_IN_CODIGO = 2 AND CUS.CUS_PAD_IN_CODIGO = 1 AND CUS.CUS_IN_REDUZIDO = :pCUS_IN_REDUZIDO";
 
-				using (OracleCommand oraCmd = new OracleCommand(cmdPST, _connection))
+				using (OracleCommand oraCmd = new OracleCommand(cmdProjetoCentroCusto, _connection))
 				{
 					oraCmd.Parameters.Add("pPRO_IN_REDUZIDO", OracleDbType.Int32).Value = notaFiscal.ProjInReduzido;
 
@@ -113,11 +112,11 @@ namespace RenvoRio.Web
 
 			// Prepara dados para gravação do ITEM da Nota Fiscal
 
-			string owner3 = _usaOwner ? "MGEST." : string.Empty;
+			string ownerEst = _usaOwner ? "MGEST." : string.Empty;
 
 			// Each item must have exactly the class for its application code; no row means the
 			// item cannot be recorded.
-			string cmdINT = "SELECT PRO.NCM_IN_CODIGO,PRO.PRO_ST_DESCRICAO, CLA.TPC_ST_CLASSE,PRO.UNI_ST_UNIDADE,PRO.COS_IN_CODIGO FROM " + owner3 + "EST_PRODUTOS PRO, " + owner3 + "EST_PRODUTOCLASSE CLA WHERE PRO.PRO_TAB_IN_CODIGO = 100 AND PRO.PRO_PAD_IN_CODIGO = 1 AND PRO.PRO_IN_CODIGO = :pPRO_IN_CODIGO AND CLA.PRO_TAB_IN_CODIGO = PRO.PRO_TAB_IN_CODIGO AND CLA.PRO_PAD_IN_CODIGO = PRO.PRO_PAD_IN_CODIGO AND CLA.PRO_IN_CODIGO = PRO.PRO_IN_CODIGO AND CLA.APL_TAB_IN_CODIGO = 308 AND CLA.APL_PAD_IN_CODIGO = 1 AND CLA.APL_IN_CODIGO = :pAPL_IN_CODIGO";
+			string cmdItem = "SELECT PRO.NCM_IN_CODIGO,PRO.PRO_ST_DESCRICAO, CLA.TPC_ST_CLASSE,PRO.UNI_ST_UNIDADE,PRO.COS_IN_CODIGO FROM " + ownerEst + "EST_PRODUTOS PRO, " + ownerEst + "EST_PRODUTOCLASSE CLA WHERE PRO.PRO_TAB_IN_CODIGO = 100 AND PRO.PRO_PAD_IN_CODIGO = 1 AND PRO.PRO_IN_CODIGO = :pPRO_IN_CODIGO AND CLA.PRO_TAB_IN_CODIGO = PRO.PRO_TAB_IN_CODIGO AND CLA.PRO_PAD_IN_CODIGO = PRO.PRO_PAD_IN_CODIGO AND CLA.PRO_IN_CODIGO = PRO.PRO_IN_CODIGO AND CLA.APL_TAB_IN_CODIGO = 308 AND CLA.APL_PAD_IN_CODIGO = 1 AND CLA.APL_IN_CODIGO = :pAPL_IN_CODIGO";
 
 			int itnInSequencia = 0;
 
@@ -154,7 +153,7 @@ namespace RenvoRio.Web
 
 				notaFiscalItem.ItnBoTotaliza = "S";
 
-				using (OracleCommand oraCmd = new OracleCommand(cmdINT, _connection))
+				using (OracleCommand oraCmd = new OracleCommand(cmdItem, _connection))
 				{
 					oraCmd.Parameters.Add("pPRO_IN_CODIGO", OracleDbType.Int32).Value = notaFiscalItem.ProInCodigo;
 
