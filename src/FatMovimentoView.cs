@@ -12,8 +12,8 @@ namespace RenvoRio.Web
         public override string ToString()
         {
             // Instalment line, padded by AddEmpty(12) to the fixed column count of the layout.
-            var cab = $"{Documento};{Parcela};{DataVencimento};{DataProrrogado};{ValorParcela.ToPtBrString()};{Complemento}";
-            return cab.AddEmpty(12);
+            return $"{Documento};{Parcela};{DataVencimento};{DataProrrogado};{ValorParcela.ToPtBrString()};{Complemento}"
+                .AddEmpty(12);
         }
     }
 }

@@ -26,11 +26,11 @@ namespace RenvoRio.Web
         /// </summary>
         public override string ToString()
         {
-            var cab = $"{EstadoPrest};{MunicipioPrest};{CodigoServico};{BaseIR.ToPtBrString()};{AliquotaIR.ToPtBrString()}" +
+            return ($"{EstadoPrest};{MunicipioPrest};{CodigoServico};{BaseIR.ToPtBrString()};{AliquotaIR.ToPtBrString()}" +
                 $";{ValorIR.ToPtBrString()};{AgenteIR};{CodigoRetIR};{BaseISS.ToPtBrString()};{AliquotaISS.ToPtBrString()}" +
                 $";{ValorISS.ToPtBrString()};{AgenteISS};" +
-                $"{BaseINSS.ToPtBrString()};{AliquotaINSS.ToPtBrString()};{ValorINSS.ToPtBrString()};{DataCompetenciaINSS}";
-            return cab.AddEmpty(27);
+                $"{BaseINSS.ToPtBrString()};{AliquotaINSS.ToPtBrString()};{ValorINSS.ToPtBrString()};{DataCompetenciaINSS}")
+                .AddEmpty(27);
         }
     }
 }
