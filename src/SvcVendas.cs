@@ -62,11 +62,6 @@ namespace RenvoRio.Web
 					{
 						using (OracleDataReader oraReader = oraCmd.ExecuteReader())
 						{
-							if (!oraReader.HasRows)
-							{
-								throw new Exception("Projeto e Centro de Custo não encontrados.");
-							}
-
 							// If several rows match, the last one read wins. A code not found stays
 							// null, so its element is left out of the XML.
 							while (oraReader.Read())
